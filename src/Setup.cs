@@ -7,6 +7,7 @@ using Serilog;
 using Serilog.Events;
 using Serilog.Extensions.Logging;
 using Serilog.Extensions.Hosting;
+using Serilog.Settings.Configuration;
 using Serilog.Enrichers.AspNetCore.HttpContext;
 using System.Reflection;
 
@@ -37,6 +38,7 @@ public static class Setup
     {
         LoggerConfiguration loggerConfiguration = new LoggerConfiguration();
         var settings = new Settings();
+        configuration?.GetSection(sectionName).Bind(settings);
 
         // Built-in sinks apply only when a host environment is given and not opted out; otherwise
         // configuration alone decides the output.
@@ -117,12 +119,11 @@ public static class Setup
         // Initialize Serilog with settings from configuration
         if (configuration?.GetSection(sectionName) is { } section)
         {
-            section.Bind(settings);
             services.Configure<Settings>(section);
 
             // Applied after the built-in defaults, so minimum levels and sinks from this section
             // add to or override those set above.
-            loggerConfiguration.ReadFrom.Configuration(section);
+            loggerConfiguration.ReadFrom.Configuration(section, new ConfigurationReaderOptions { SectionName = null });
         }
 
         // The global logger is built before the registrations below so that they all share this
