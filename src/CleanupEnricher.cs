@@ -10,7 +10,7 @@ public class CleanupEnricher : ILogEventEnricher
     {
         foreach (var (name, value) in logEvent.Properties.ToList())
         {
-            if (value is ScalarValue { Value: null } || value is ScalarValue { Value: string text } && text.IsBlank())
+            if (value is ScalarValue scalar && (scalar.Value is null || scalar.Value is string text && text.IsBlank()))
                 logEvent.RemovePropertyIfPresent(name);
         }
     }
